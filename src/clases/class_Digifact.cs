@@ -24,7 +24,7 @@ namespace WS_Feel.clases
         {
             string respuesta = string.Empty;
 
-            RestClient restClient = new RestClient("https://felgttestaws.digifact.com.gt/gt.com.apinuc/api/Shared?");
+            RestClient restClient = new RestClient(ConfigurationManager.AppSettings["DigifactUrl"] + "/gt.com.apinuc/api/Shared?");
 
             RestRequest restRequest = new RestRequest();
 
@@ -52,7 +52,7 @@ namespace WS_Feel.clases
         {
             string respuesta = string.Empty;
 
-            RestClient restClient = new RestClient("https://felgttestaws.digifact.com.gt/gt.com.apinuc/api/Shared?");
+            RestClient restClient = new RestClient(ConfigurationManager.AppSettings["DigifactUrl"] + "/gt.com.apinuc/api/Shared?");
 
             RestRequest restRequest = new RestRequest();
 
@@ -90,7 +90,7 @@ namespace WS_Feel.clases
 
             string respuesta = string.Empty;
 
-            RestClient restClient = new RestClient("https://felgttestaws.digifact.com.gt/gt.com.apinuc/api/CancelFelGT");
+            RestClient restClient = new RestClient(ConfigurationManager.AppSettings["DigifactUrl"] + "/gt.com.apinuc/api/CancelFelGT");
 
             RestRequest restRequest = new RestRequest();
 
@@ -500,7 +500,7 @@ namespace WS_Feel.clases
             document.Load(@fileSpec);
             string xmlString = document.OuterXml;
 
-            var options = new RestClientOptions("https://felgttestaws.digifact.com.gt")
+            var options = new RestClientOptions(ConfigurationManager.AppSettings["DigifactUrl"])
             {
                 MaxTimeout = -1,
             };

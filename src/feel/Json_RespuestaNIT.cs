@@ -10,6 +10,10 @@ namespace WS_Feel.feel
 
     }
 
+    public class Json_RespuestaCUI : Json_RespuestaNIT
+    {
+    }
+
     public class REQUEST_DATA_NIT
     {
         public int Respuesta { get; set; }

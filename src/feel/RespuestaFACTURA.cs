@@ -2,7 +2,7 @@ using Newtonsoft.Json;
 
 namespace WS_Feel.feel
 {
-    public class RespuestaFACTURA
+    public class Json_RespuestaFACTURA
     {
         public int code { get; set; }
         public string message { get; set; }
