@@ -497,7 +497,7 @@ namespace WS_Feel.clases
             }
 
             XmlDocument document = new XmlDocument();
-            document.Load(@fileSpec);
+            document.LoadXml(File.ReadAllText(fileSpec));
             string xmlString = document.OuterXml;
 
             var options = new RestClientOptions(ConfigurationManager.AppSettings["DigifactUrl"])
