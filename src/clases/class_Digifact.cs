@@ -39,10 +39,10 @@ namespace WS_Feel.clases
             RestResponse response = restClient.Get(restRequest);
 
 
-            Json_RespuestaNIT Facturacion = JsonConvert.DeserializeObject<Json_RespuestaNIT>(response.Content);
-            foreach (RESPONSE_NIT factura in Facturacion.RESPONSE)
+            Json_RespuestaNIT RespuestaNit = JsonConvert.DeserializeObject<Json_RespuestaNIT>(response.Content);
+            foreach (RESPONSE_NIT contribuyente in RespuestaNit.RESPONSE)
             {
-                respuesta = factura.NOMBRE;
+                respuesta = contribuyente.NOMBRE;
             }
 
             return respuesta;
@@ -67,10 +67,10 @@ namespace WS_Feel.clases
             RestResponse response = restClient.Get(restRequest);
 
 
-            Json_RespuestaCUI Facturacion = JsonConvert.DeserializeObject<Json_RespuestaCUI>(response.Content);
-            foreach (RESPONSE_NIT factura in Facturacion.RESPONSE)
+            Json_RespuestaCUI RespuestaCui = JsonConvert.DeserializeObject<Json_RespuestaCUI>(response.Content);
+            foreach (RESPONSE_NIT persona in RespuestaCui.RESPONSE)
             {
-                respuesta = factura.NOMBRE;
+                respuesta = persona.NOMBRE;
             }
 
             return respuesta;
@@ -98,15 +98,15 @@ namespace WS_Feel.clases
 
             restRequest.AddHeader("Authorization", AUTHORIZATION);
 
-            Json_AnulaFactura ClienteCertifica = new Json_AnulaFactura();
-            ClienteCertifica.Taxid = pTAXID;
-            ClienteCertifica.Autorizacion = AUTORIZACION;
-            ClienteCertifica.IdReceptor = IDRECEPTOR;
-            ClienteCertifica.FechaEmisionDocumentoAnular = Convert.ToDateTime(FECHAEMISIONDOCUMENTOANULAR.ToString("yyyy-MM-dd HH:mm:ss"));
-            ClienteCertifica.MotivoAnulacion = MOTIVOANULACION;
-            ClienteCertifica.Username = USERNAME;
+            Json_AnulaFactura Anulacion = new Json_AnulaFactura();
+            Anulacion.Taxid = pTAXID;
+            Anulacion.Autorizacion = AUTORIZACION;
+            Anulacion.IdReceptor = IDRECEPTOR;
+            Anulacion.FechaEmisionDocumentoAnular = Convert.ToDateTime(FECHAEMISIONDOCUMENTOANULAR.ToString("yyyy-MM-dd HH:mm:ss"));
+            Anulacion.MotivoAnulacion = MOTIVOANULACION;
+            Anulacion.Username = USERNAME;
 
-            string json = JsonConvert.SerializeObject(ClienteCertifica);
+            string json = JsonConvert.SerializeObject(Anulacion);
 
             restRequest.AddBody(json);
             RestResponse response = restClient.Post(restRequest);
@@ -165,7 +165,7 @@ namespace WS_Feel.clases
             string mEstablecimientoTexto = string.Empty;
             string mPostal = string.Empty;
             string mAutorizacion = string.Empty;
-            string mCERTIFICACLINICA = string.Empty;
+            string mUsuario = string.Empty;
             string mMonedaCod = string.Empty;
             string mNombreClinica = string.Empty;
             string mDirectorio = string.Empty;
@@ -194,7 +194,7 @@ namespace WS_Feel.clases
             {
                 mNombre = mItem[0].ToString();
                 mNit = mItem[1].ToString();
-                mCERTIFICACLINICA = mItem[2].ToString();
+                mUsuario = mItem[2].ToString();
                 mCorreo = mItem[3].ToString();
                 mEstablecimiento = mItem[4].ToString();
 
@@ -507,7 +507,7 @@ namespace WS_Feel.clases
 
             var client = new RestClient(options);
 
-            var restRequest = new RestRequest("/gt.com.apinuc/api/v2/transform/nuc?TAXID=" + mNit + "&FORMAT=PDF|HTML|XML&USERNAME=" + mCERTIFICACLINICA, Method.Post);
+            var restRequest = new RestRequest("/gt.com.apinuc/api/v2/transform/nuc?TAXID=" + mNit + "&FORMAT=PDF|HTML|XML&USERNAME=" + mUsuario, Method.Post);
 
             restRequest.AddHeader("Content-type", "application/xml");
             restRequest.AddHeader("Authorization", mAutorizacion);
