@@ -235,7 +235,7 @@ namespace WS_Feel.clases
 
 
             Root mRoot = new Root();
-            mRoot.Version = Convert.ToDecimal(string.Format("{0:0.00}", 1.00));
+            mRoot.Version = 1.00m;
             mRoot.CountryCode = mLocalidad;
 
             RootHeader mRootHeader = new RootHeader();
@@ -445,8 +445,6 @@ namespace WS_Feel.clases
             infoAdicional[0].Name = "INFORMACION_ADICIONAL";
             infoAdicional[0].Info = mInformacionAdicionalA;
 
-            mRootAdditionalDocumentInfoAdditionalInfo.AditionalData = infoAdicional;
-
             RootAdditionalDocumentInfoAdditionalInfoDataInfo[] mInformacionAdicionalD = new RootAdditionalDocumentInfoAdditionalInfoDataInfo[4];
 
             mInformacionAdicionalD[0] = new RootAdditionalDocumentInfoAdditionalInfoDataInfo();
@@ -473,7 +471,6 @@ namespace WS_Feel.clases
 
             RootAdditionalDocumentInfoAdditionalInfoAditionalInfoInfo mRootAdditionalDocumentInfoAdditionalInfoAditionalInfoInfo = new RootAdditionalDocumentInfoAdditionalInfoAditionalInfoInfo();
             RootAdditionalDocumentInfoAdditionalInfoAditionalInfo mRootAdditionalDocumentInfoAdditionalInfoAditionalInfo = new RootAdditionalDocumentInfoAdditionalInfoAditionalInfo();
-            mRootAdditionalDocumentInfoAdditionalInfoAditionalInfoInfo = new RootAdditionalDocumentInfoAdditionalInfoAditionalInfoInfo();
             mRootAdditionalDocumentInfoAdditionalInfoAditionalInfoInfo.Name = "VALIDAR_REFERENCIA_INTERNA";
             mRootAdditionalDocumentInfoAdditionalInfoAditionalInfoInfo.Value = "NO_VALIDAR";
             mRootAdditionalDocumentInfoAdditionalInfoAditionalInfo.Info = mRootAdditionalDocumentInfoAdditionalInfoAditionalInfoInfo;
@@ -486,7 +483,6 @@ namespace WS_Feel.clases
 
             mRoot.AdditionalDocumentInfo = mRootAdditionalDocumentInfo;
 
-            respuesta = string.Empty;
             string fileSpec = string.Format("{0}\\n{1}_PETICION.xml", mDirectorio, DTEFACTURAID);
 
             XmlSerializer xsSubmit = new XmlSerializer(typeof(Root));
@@ -514,14 +510,12 @@ namespace WS_Feel.clases
             restRequest.AddParameter("application/xml", xmlString, ParameterType.RequestBody);
             RestResponse response = client.Execute(restRequest);
 
-            Json_RespuestaFACTURA Facturacion = new Json_RespuestaFACTURA();
-
-            Facturacion = JsonConvert.DeserializeObject<Json_RespuestaFACTURA>(response.Content);
+            Json_RespuestaFACTURA Facturacion = JsonConvert.DeserializeObject<Json_RespuestaFACTURA>(response.Content);
 
             feel.CertificaFactura.Json_CertificaFactura Certifica = JsonConvert.DeserializeObject<feel.CertificaFactura.Json_CertificaFactura>(response.Content);
 
 
-            if (Certifica.code.ToString() == "1")
+            if (Certifica.code == 1)
             {
                 sCom.Parameters.Clear();
                 sCom.CommandText = " Update DteFactura set DteFacturaAutorizacion = @DteFacturaAutorizacion, DteFacturaSerie = @DteFacturaSerie, DteFacturaNumero = @DteFacturaNumero, " +
